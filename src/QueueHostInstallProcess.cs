@@ -16,6 +16,7 @@ namespace Daldarix.Queue.Server
 
         public QueueHostInstallProcess()
         {
+            InitializeComponent();
             Account = ServiceAccount.LocalSystem;            
         }
 

@@ -18,6 +18,7 @@ namespace Daldarix.Queue.Server
 
         public QueueHostInstaller()
         {
+            InitializeComponent();
             // Description and display name share the same text.
             Description = ProductVersionUtil.PublisherProductVersionName + " " + QueueSeverString;
             DisplayName = ProductVersionUtil.PublisherProductVersionName + " " + QueueSeverString;

@@ -26,7 +26,7 @@ namespace Daldarix.Queue.Server
 
 
         /// <summary>
-        /// Errors are only logged, so the service reports as started even when no host came up.
+        /// Errors are logged and rethrown, so the service fails to start when no host came up.
         /// </summary>
         protected override void OnStart(String[] args)
         {
@@ -38,18 +38,19 @@ namespace Daldarix.Queue.Server
             catch (Exception ex)
             {
                 Logger.ErrorFormat( "Exception thrown for ConfigureQueue: {0}", ex.ToString() );
+                throw;
             }
         }
         
         /// <summary>
-        /// Disposal runs on a worker thread, so OnStop returns without waiting for the host to
-        /// close.
+        /// Disposal runs on a worker thread, and OnStop waits for the host to close.
         /// </summary>
         protected override void OnStop()
         {
             BackgroundWorker worker = new BackgroundWorker();
             worker.DoWork += DisposeQueue;
             worker.RunWorkerAsync();
+            System.Threading.SpinWait.SpinUntil(() => !worker.IsBusy);
             
         }
 

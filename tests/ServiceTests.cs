@@ -29,6 +29,18 @@ namespace Daldarix.Queue.Server.Tests
         }
 
         [Fact]
+        public void ServiceFailsToStartWhenNoHostComesUp()
+        {
+            using (ServerRun run = new ServerRun(18100))
+            {
+                File.Delete(Path.Combine(run.Folder, "QueueServerConfig.xml"));
+                run.Start("mono-service", string.Format("--debug -d:{0} -l:{0}/service.lock {0}/Daldarix.Queue.Server.exe", run.Folder));
+                Assert.True(run.WaitForExit(), run.Output);
+                Assert.Contains("Exception thrown for ConfigureQueue", run.Output);
+            }
+        }
+
+        [Fact]
         public void InstallAndUninstallRunToTheirEnd()
         {
             Assert.True(new QueueHostInstaller().DelayedAutoStart);

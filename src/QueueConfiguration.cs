@@ -208,8 +208,8 @@ namespace Daldarix.Queue.Server
 
         private void WritePortToAppConfigFile(Int32 port)
         {
-            // The path is relative, so it resolves against the process's current directory.
-            String appConfigFile = productSettings.ExeName + ".exe.config";
+            // The file is read from the assembly's folder, not the working directory.
+            String appConfigFile = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), productSettings.ExeName + ".exe.config");
              //Get and modify app config XML
             if (!File.Exists(appConfigFile))
             {

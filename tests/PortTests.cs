@@ -39,7 +39,8 @@ namespace Daldarix.Queue.Server.Tests
             Take(18140, 1);
             using (ServerRun run = new ServerRun(18120))
             {
-                run.StartConsole("-c");
+                // Started from another folder, as the Service Control Manager starts it.
+                run.Start("mono", Path.Combine(run.Folder, "Daldarix.Queue.Server.exe") + " -c", Path.GetTempPath());
                 Assert.True(run.WaitFor("Queue Server started"), run.Output);
                 string output = run.Output;
                 string rule = "netsh advfirewall firewall add rule name=Daldarix.Queue.Server protocol=TCP dir=in localport={0} action=allow";

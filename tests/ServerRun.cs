@@ -46,11 +46,11 @@ namespace Daldarix.Queue.Server.Tests
             get { lock (output) return output.ToString(); }
         }
 
-        public void Start(string fileName, string arguments)
+        public void Start(string fileName, string arguments, string workingDirectory = null)
         {
             ProcessStartInfo startInfo = new ProcessStartInfo(fileName, arguments)
             {
-                WorkingDirectory = Folder,
+                WorkingDirectory = workingDirectory ?? Folder,
                 UseShellExecute = false,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,

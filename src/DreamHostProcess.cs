@@ -72,7 +72,7 @@ namespace Daldarix.Queue.Server
                         {
                             command = Console.ReadLine();
                         }
-                        while (String.IsNullOrEmpty(command) || !command.Equals("quit"));
+                        while (command != null && !command.Equals("quit"));
 
                         Logger.Info("Shutting down the server. Please wait");
                         config.Dispose();
@@ -154,14 +154,14 @@ namespace Daldarix.Queue.Server
                     try
                     {
                         // When nothing is installed yet, this throws one of the caught exception
-                        // types, and that is ignored.
+                        // types, and that is ignored before an install.
                         inst.Uninstall(state);
                     }
-                    catch (InstallException)
+                    catch (InstallException) when (!undo)
                     {
 
                     }
-                    catch (ArgumentException)
+                    catch (ArgumentException) when (!undo)
                     {
 
                     }

@@ -253,6 +253,7 @@ namespace Daldarix.Queue.Server
             if (host != null)
             {
                 host.Dispose();
+                host = null;
             }
         }
     }

@@ -61,9 +61,9 @@ namespace Daldarix.Queue.Server
                 // The file is chosen by the job processor flag and is read from the assembly's
                 // folder, not the working directory.
                 string configFileName = launchJobProcessor ? "JobProcessorConfig.xml" : "QueueServerConfig.xml";
-                string configFilename = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), configFileName);  
-                XDoc config = XDocFactory.LoadFrom(configFilename, MimeType.XML);                
-                Logger.InfoFormat("Loading config file: {0}", configFilename);
+                string configFilePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), configFileName);  
+                XDoc config = XDocFactory.LoadFrom(configFilePath, MimeType.XML);                
+                Logger.InfoFormat("Loading config file: {0}", configFilePath);
                 // Port precedence: the shared machine file, then app settings. The Dream file's
                 // own http-port is overwritten when it differs.
                 int configuredPort = Daldarix.Cloud.Common.Properties.Settings.Default.PowerboostClusterHeadNodePort;
@@ -100,8 +100,8 @@ namespace Daldarix.Queue.Server
                 {
                     Logger.InfoFormat("Configured port from SharedSettingFile is {0}", configuredPort);
                     dreamPort = configuredPort;
-                    Logger.InfoFormat("Writing to Dream config file: path {0} port {1}", configFilename, configuredPort);
-                    WritePortToDreamConfigFile(config, configFilename, configuredPort);                    
+                    Logger.InfoFormat("Writing to Dream config file: path {0} port {1}", configFilePath, configuredPort);
+                    WritePortToDreamConfigFile(config, configFilePath, configuredPort);                    
                 }
 
                 int usePort = configuredPort;
@@ -124,8 +124,8 @@ namespace Daldarix.Queue.Server
                         // chosen port is higher than the configured one.
                         if (usePort > configuredPort)
                         {
-                            WritePortToDreamConfigFile(config, configFilename, usePort);                         
-                            Logger.InfoFormat("Wrote to port path {0} port {1}", configFilename, usePort);
+                            WritePortToDreamConfigFile(config, configFilePath, usePort);                         
+                            Logger.InfoFormat("Wrote to port path {0} port {1}", configFilePath, usePort);
                             // The shared file is rewritten only if it already holds a numeric
                             // local-queue-port. That also guarantees it exists for the truncating
                             // open.

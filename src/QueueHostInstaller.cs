@@ -14,14 +14,14 @@ namespace Daldarix.Queue.Server
     [RunInstaller(true)]
     public sealed class QueueHostInstaller : ServiceInstaller
     {
-        private const String QueueSeverString = @"Queue Server";
+        private const String QueueServerString = @"Queue Server";
 
         public QueueHostInstaller()
         {
             InitializeComponent();
             // Description and display name share the same text.
-            Description = ProductVersionUtil.PublisherProductVersionName + " " + QueueSeverString;
-            DisplayName = ProductVersionUtil.PublisherProductVersionName + " " + QueueSeverString;
+            Description = ProductVersionUtil.PublisherProductVersionName + " " + QueueServerString;
+            DisplayName = ProductVersionUtil.PublisherProductVersionName + " " + QueueServerString;
             ServiceName = ServicesUtility.QUEUE_SERVICE_NAME;            
             StartType = ServiceStartMode.Automatic;            
         }
